@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ServiceMonitorPro.Wpf
+{
+    public partial class App : Application
+    {
+    }
+}
