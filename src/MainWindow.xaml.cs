@@ -791,8 +791,9 @@ namespace ServiceMonitorPro.Wpf
                 StartMonitoringOnLaunch = ChkStartMonitoringOnLaunch.IsChecked == true,
                 WindowWidth = this.Width,
                 WindowHeight = this.Height,
-                WindowLeft = Left,
-                WindowTop = Top,
+                // A minimised window sits at off-screen coordinates, so its restored position is saved.
+                WindowLeft = WindowState == WindowState.Minimized ? RestoreBounds.Left : Left,
+                WindowTop = WindowState == WindowState.Minimized ? RestoreBounds.Top : Top,
                 MonitoredServices = MonitoredServices.Select(x => new MonitoredServiceConfig
                 {
                     ServiceName = x.ServiceName,
