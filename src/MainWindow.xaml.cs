@@ -81,7 +81,7 @@ namespace ServiceMonitorPro.Wpf
 
             _clockTimer = new System.Windows.Threading.DispatcherTimer();
             _clockTimer.Interval = TimeSpan.FromSeconds(1);
-            _clockTimer.Tick += delegate(object e, EventArgs s)
+            _clockTimer.Tick += delegate(object s, EventArgs e)
             {
                 TxtNowTime.Text = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             };
@@ -103,24 +103,24 @@ namespace ServiceMonitorPro.Wpf
 
         private void BindEvents()
         {
-            BtnRefresh.Click += delegate(object e, RoutedEventArgs s) { RefreshAllServices(); };
-            BtnAddMonitor.Click += delegate(object e, RoutedEventArgs s) { AddSelectedToMonitor(); };
-            BtnRemoveMonitor.Click += delegate(object e, RoutedEventArgs s) { RemoveSelectedMonitorItems(); };
-            BtnAddAppMonitor.Click += delegate(object e, RoutedEventArgs s) { AddApplicationMonitor(); };
-            BtnRemoveAppMonitor.Click += delegate(object e, RoutedEventArgs s) { RemoveSelectedAppMonitorItems(); };
-            BtnStart.Click += delegate(object e, RoutedEventArgs s) { StartMonitoring(); };
-            BtnStop.Click += delegate(object e, RoutedEventArgs s) { StopMonitoring(); };
-            BtnAbout.Click += delegate(object e, RoutedEventArgs s) { ShowAbout(); };
-            BtnClearLog.Click += delegate(object e, RoutedEventArgs s) { ClearLogs(); };
+            BtnRefresh.Click += delegate(object s, RoutedEventArgs e) { RefreshAllServices(); };
+            BtnAddMonitor.Click += delegate(object s, RoutedEventArgs e) { AddSelectedToMonitor(); };
+            BtnRemoveMonitor.Click += delegate(object s, RoutedEventArgs e) { RemoveSelectedMonitorItems(); };
+            BtnAddAppMonitor.Click += delegate(object s, RoutedEventArgs e) { AddApplicationMonitor(); };
+            BtnRemoveAppMonitor.Click += delegate(object s, RoutedEventArgs e) { RemoveSelectedAppMonitorItems(); };
+            BtnStart.Click += delegate(object s, RoutedEventArgs e) { StartMonitoring(); };
+            BtnStop.Click += delegate(object s, RoutedEventArgs e) { StopMonitoring(); };
+            BtnAbout.Click += delegate(object s, RoutedEventArgs e) { ShowAbout(); };
+            BtnClearLog.Click += delegate(object s, RoutedEventArgs e) { ClearLogs(); };
 
-            TxtSearch.TextChanged += delegate(object e, System.Windows.Controls.TextChangedEventArgs s)
+            TxtSearch.TextChanged += delegate(object s, System.Windows.Controls.TextChangedEventArgs e)
             {
                 _allServicesView.Refresh();
                 UpdateSearchCount();
             };
 
-            ChkAutoStart.Checked += delegate(object e, RoutedEventArgs s) { ApplyAutoStart(true); };
-            ChkAutoStart.Unchecked += delegate(object e, RoutedEventArgs s) { ApplyAutoStart(false); };
+            ChkAutoStart.Checked += delegate(object s, RoutedEventArgs e) { ApplyAutoStart(true); };
+            ChkAutoStart.Unchecked += delegate(object s, RoutedEventArgs e) { ApplyAutoStart(false); };
 
             _monitorEngine.InfoRaised += delegate(object s, string e) { AddInfo(e); };
             _monitorEngine.WarnRaised += delegate(object s, string e) { AddWarn(e); };
@@ -158,14 +158,14 @@ namespace ServiceMonitorPro.Wpf
                     System.Windows.Forms.ToolTipIcon.Warning);
             };
 
-            _trayManager.ShowRequested += delegate(object e, EventArgs s)
+            _trayManager.ShowRequested += delegate(object s, EventArgs e)
             {
                 Show();
                 ShowInTaskbar = true;
                 WindowState = WindowState.Normal;
                 Activate();
             };
-            _trayManager.StartRequested += delegate(object e, EventArgs s)
+            _trayManager.StartRequested += delegate(object s, EventArgs e)
             {
                 // Starting from the tray also brings a hidden window back, so any message box from
                 // StartMonitoring has a visible owner.
@@ -178,8 +178,8 @@ namespace ServiceMonitorPro.Wpf
                 }
                 StartMonitoring();
             };
-            _trayManager.StopRequested += delegate(object e, EventArgs s) { StopMonitoring(); };
-            _trayManager.ExitRequested += delegate(object e, EventArgs s)
+            _trayManager.StopRequested += delegate(object s, EventArgs e) { StopMonitoring(); };
+            _trayManager.ExitRequested += delegate(object s, EventArgs e)
             {
                 _realExit = true;
                 Close();
